@@ -1,0 +1,13 @@
+using BrataBex.TimeCard10.ProjectNotificationWorker.Models;
+using System.Threading.Tasks;
+
+namespace BrataBex.TimeCard10.ProjectNotificationWorker
+{
+    /// <summary>
+    /// Disposing ends the run and releases the SMTP client or test file.
+    /// </summary>
+    internal interface IMailing : System.IDisposable
+    {
+        Task SendMailsAsync(ProjectInfo projectInfo);
+    }
+}
