@@ -316,17 +316,18 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker.Stubs
                 writer.Write((byte)0xD1);
                 for (var i = 0; i < columns.Count; i++)
                 {
-                    if (isInt[i])
+                    if (row[i] is DBNull && isInt[i])
                     {
-                        writer.Write((byte)(row[i] is DBNull ? 0 : 4));
-                        if (!(row[i] is DBNull))
-                        {
-                            writer.Write(checked((int)(long)row[i]));
-                        }
+                        writer.Write((byte)0);
                     }
                     else if (row[i] is DBNull)
                     {
                         writer.Write((ushort)0xFFFF);
+                    }
+                    else if (isInt[i])
+                    {
+                        writer.Write((byte)4);
+                        writer.Write(checked((int)(long)row[i]));
                     }
                     else
                     {
