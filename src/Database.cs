@@ -71,7 +71,7 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
 
                         while (await reader.ReadAsync(cancellationToken))
                         {
-                            // A bad row is logged at Verbose level and skipped, so one unparsable
+                            // A bad row is logged as an error and skipped, so one unparsable
                             // project does not stop the others.
                             try
                             {
@@ -119,7 +119,7 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
                             }
                             catch (Exception ex)
                             {
-                                Logging.Verbose(ex.Message);
+                                Logging.Error(ex.Message);
                             }
                         }
                     }

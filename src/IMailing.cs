@@ -8,6 +8,9 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
     /// </summary>
     internal interface IMailing : System.IDisposable
     {
-        Task SendMailsAsync(ProjectInfo projectInfo);
+        /// <summary>
+        /// Returns false when the mail could not be sent, so the project is not recorded as mailed.
+        /// </summary>
+        Task<bool> SendMailsAsync(ProjectInfo projectInfo);
     }
 }

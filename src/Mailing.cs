@@ -29,7 +29,7 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
             };
         }
 
-        public async Task SendMailsAsync(ProjectInfo projectInfo)
+        public async Task<bool> SendMailsAsync(ProjectInfo projectInfo)
         {
             try
             {
@@ -51,11 +51,13 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
 
                 await m_smtpClient.SendMailAsync(mailMessage);
                 Logging.Verbose($"Sent email for project {projectInfo.ProjectId} to {m_recipients.Count} recipients");
+                return true;
             }
             catch(Exception ex)
             {
-                // Send failures are only logged, so the caller cannot tell a failure from success.
+                // A failed send returns false, so the caller does not record the project as mailed.
                 Logging.Error($"Error sending email. {ex.Message}");
+                return false;
             }
         }
 

@@ -17,7 +17,7 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
         public MailingTest(Configuration configuration) : base(configuration)
         { }
 
-        public async Task SendMailsAsync(ProjectInfo projectInfo)
+        public async Task<bool> SendMailsAsync(ProjectInfo projectInfo)
         {
             // The semaphore keeps concurrent calls from creating two writers or interleaving
             // lines.
@@ -52,6 +52,7 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
                 m_writer.WriteLine("Subject: " + subject);
                 m_writer.WriteLine(Delimiter);
                 m_writer.WriteLine(mailBody);
+                return true;
             }
             finally
             {

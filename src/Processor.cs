@@ -43,6 +43,7 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
 
             if (cancellationToken.IsCancellationRequested)
             {
+                m_mailer.Dispose();
                 return;
             }
 
@@ -54,16 +55,17 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
 
             if (projectsThatNotify.Count == 0)
             {
+                m_mailer.Dispose();
                 return;
             }
 
             foreach (var project in projectsThatNotify)
             {
-                // Cancelling here returns before SaveToDisk, so times of mails already sent this
-                // run are lost.
+                // Cancelling here leaves the loop; the times of mails already sent this run are
+                // still saved.
                 if (cancellationToken.IsCancellationRequested)
                 {
-                    return;
+                    break;
                 }
 
                 var now = DateTime.UtcNow;
@@ -78,11 +80,11 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
                     continue;
                 }
 
-                await m_mailer.SendMailsAsync(project);
-
-                // The time is recorded even when Mailing logged a send failure, so that project
-                // waits the full delay before another try.
-                m_lastMailings.Update(project.ProjectId, now);
+                // A failed send is not recorded, so the next run tries that project again.
+                if (await m_mailer.SendMailsAsync(project))
+                {
+                    m_lastMailings.Update(project.ProjectId, now);
+                }
             }
 
             m_lastMailings.SaveToDisk();

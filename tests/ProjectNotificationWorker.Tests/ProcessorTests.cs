@@ -71,7 +71,7 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker.Tests
             }
 
             Assert.Contains("Error sending email", TestSetup.ReadLog());
-            Assert.Equal(new[] { 1 }, ReadLastMailings(basePath).Keys);
+            Assert.Empty(ReadLastMailings(basePath));
         }
 
         private static Configuration Live(string connectionString, int port)
