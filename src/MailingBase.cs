@@ -24,11 +24,11 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
 
         public MailingBase(Configuration configuration)
         {
-            var mailSettinsg = configuration.EmailSettings;
+            var mailSettings = configuration.EmailSettings;
 
-            m_senderEmail = mailSettinsg.Sender;
-            m_subject = mailSettinsg.Subject;
-            m_recipients = mailSettinsg.Receivers;
+            m_senderEmail = mailSettings.Sender;
+            m_subject = mailSettings.Subject;
+            m_recipients = mailSettings.Receivers;
 
             var templatePath = Path.Combine(Program.BasePath, "template.txt");
             // template.txt is read in the constructor, so a missing file throws when the Processor
