@@ -63,18 +63,9 @@ namespace BrataBex.TimeCard10.ProjectNotificationWorker
                     Path.Combine(basePath, "Logs", fileName),
                     LogEventLevel.Verbose,
                     "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
-                    null,
-                    1024 * 1024 * 1024,
-                    null,
-                    false,
-                    false,
-                    null,
-                    rollingInterval,
-                   false,
-                   31,
-                    null,
-                    null,
-                    null
+                    fileSizeLimitBytes: 1024 * 1024 * 1024,
+                    rollingInterval: rollingInterval,
+                    retainedFileCountLimit: 31
                 )
                 .CreateLogger();
         }
